@@ -7,16 +7,12 @@ public sealed class SignAuthorization
 {
     public static readonly TimeSpan DefaultTtl = TimeSpan.FromSeconds(60);
 
-    readonly object _gate = new();
     (byte[] Secret, DateTime ExpiresUtc)? _armed;
 
     // Keeps a COPY: the caller zeroes its own array right after.
     public void Arm(byte[] fidoSecret)
     {
-        lock (_gate)
-        {
-            if (_armed is { } earlier) CryptographicOperations.ZeroMemory(earlier.Secret);
-            _armed = ((byte[])fidoSecret.Clone(), DateTime.UtcNow + DefaultTtl);
-        }
+        if (_armed is { } earlier) CryptographicOperations.ZeroMemory(earlier.Secret);
+        _armed = ((byte[])fidoSecret.Clone(), DateTime.UtcNow + DefaultTtl);
     }
 }
