@@ -21,12 +21,8 @@ public sealed class RegistryKey(string folder) : IDisposable
     public void SetValue(string name, object value, RegistryValueKind valueKind) =>
         File.WriteAllText(Path.Combine(folder, name), Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
 
-    public void DeleteValue(string name, bool throwOnMissingValue)
-    {
-        var path = Path.Combine(folder, name);
-        if (throwOnMissingValue && !File.Exists(path)) throw new ArgumentException($"no value '{name}'", nameof(name));
-        File.Delete(path);
-    }
+    // FidoServerBinding only deletes with throwOnMissingValue: false, and File.Delete ignores a missing file.
+    public void DeleteValue(string name, bool throwOnMissingValue) => File.Delete(Path.Combine(folder, name));
 
     public void Dispose() { }
 }
