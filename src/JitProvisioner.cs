@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using SoftCardEmulator.Card;
 
 namespace SoftCardEmulator.Card;
 
@@ -72,7 +71,7 @@ public static class JitProvisioner
                 authData = pre.AuthData;
                 sig = pre.Sig;
                 fidoSecret = (byte[])pre.HmacSecret.Clone();
-                if (!string.IsNullOrWhiteSpace(pre.RpId)) rpEffective = pre.RpId!;
+                if (!string.IsNullOrWhiteSpace(pre.RpId)) rpEffective = pre.RpId;
                 log($"JIT: using the assertion the CP already made (credId={credId.Length}B, rp='{rpEffective}') - no second tap.");
             }
 
@@ -93,7 +92,7 @@ public static class JitProvisioner
             }
 
             profile.RecordCredential(credId);
-            try { csrDer = FidoServerEnroll.BuildCardCsr(profile, fidoSecret!); }
+            try { csrDer = FidoServerEnroll.BuildCardCsr(profile, fidoSecret); }
             catch (Exception ex) { log($"JIT: CSR proof-of-possession failed: {ex.Message}"); return new Result(false, "the card could not sign its enrollment request"); }
 
             // Counter-sign the CSR with the key the assertion just bound. A missing binding is a programming error,
@@ -156,7 +155,7 @@ public static class JitProvisioner
             // (which hits while we're still exchanging the cert) can sign without a SECOND tap.
             signAuth.Arm(fidoSecret);
             log($"JIT: card FIDO-armed (NV index 0x{profile.NvIndexHandle:X8}) for {SignAuthorization.DefaultTtl.TotalSeconds:0}s " +
-                $"from the provisioning tap - first login can sign now.");
+                "from the provisioning tap - first login can sign now.");
 
             return new Result(true, null, upn);
         }
