@@ -130,7 +130,7 @@ static class NvPolicyIndex
 
     public static void Write(Tpm2 tpm, uint handle, byte[] policyDigest)
     {
-        if (policyDigest.Length != 32) throw new ArgumentException($"expected a {32}-byte digest", nameof(policyDigest));
+        if (policyDigest.Length != 32) throw new ArgumentException("expected a 32-byte digest", nameof(policyDigest));
         var contents = new byte[ContentsSize];
         BinaryPrimitives.WriteUInt16BigEndian(contents, (ushort)TpmAlgId.Sha256);
         policyDigest.CopyTo(contents.AsSpan(2));
