@@ -18,7 +18,7 @@ public static class FidoServerBinding
         k!.SetValue("FidoGate", 1, RegistryValueKind.DWord);
         if (!string.IsNullOrWhiteSpace(rpId)) k.SetValue("FidoRpId", rpId, RegistryValueKind.String);
         if (!string.IsNullOrWhiteSpace(serverUrl)) k.SetValue("FidoServerUrl", serverUrl, RegistryValueKind.String);
-        log($@"JIT: seeded SOFTWARE\ValvavanDirectoryFidoLogon\SmartCard (FidoGate=1, FidoRpId, FidoServerUrl) for the FIDO-armed sign gate.");
+        log($"JIT: seeded {RegPath} (FidoGate=1, FidoRpId, FidoServerUrl) for the FIDO-armed sign gate.");
     }
 
     /// <summary>
