@@ -27,7 +27,7 @@ public static class JitProvisioner
         // FIDO hmac-secret (the K protecting the card's NV key). Set by JIT-1 (the card's own flow) or adopted from
         // `pre`; handed to the card afterwards so it can serve sign-requests (GetSignature) without a second tap.
         byte[]? fidoSecret = null;
-        var b = pre?.Binding;
+        var bindingKey = pre?.Binding;
         EnrollBinding? ownBinding = null;   // dispose only a binding created here, never the one `pre` carries
         try
         {
@@ -56,10 +56,10 @@ public static class JitProvisioner
 
                 // The binding key (SCE-Security-Audit-2026-07.md §2.1) must exist BEFORE the tap, because the signed
                 // client-data hash covers sha256(nonce ‖ public key): the assertion binds the CSR we intend to send.
-                ownBinding = b = EnrollBinding.Create();
+                ownBinding = bindingKey = EnrollBinding.Create();
 
                 log("JIT: tap your security key to set up sign-in…");
-                if (!FidoServerEnroll.AssertHmac(rpEffective, b.ClientDataHash(chal.Nonce), authPin, out credId, out authData,
+                if (!FidoServerEnroll.AssertHmac(rpEffective, bindingKey.ClientDataHash(chal.Nonce), authPin, out credId, out authData,
                         out sig, out fidoSecret, out var fidoErr, out var fidoCode))
                 { log($"JIT: assertion failed ({fidoErr})."); return new Result(false, FidoServerEnroll.AssertFailureMessage(fidoCode)); }
                 nonce = chal.Nonce;
@@ -98,14 +98,14 @@ public static class JitProvisioner
             // Counter-sign the CSR with the key the assertion just bound. A missing binding is a programming error,
             // not a condition we paper over with an unbound CSR: the server has no way to refuse one
             // (SCE-Security-Audit-2026-07.md §4.11.2 has the attack).
-            if (b is null) { log("JIT: BUG - no enrollment binding key; refusing to send an unbound CSR."); return new Result(false, "the enrollment request could not be bound to your security key"); }
-            try { binding = b.SignCsr(csrDer); }
+            if (bindingKey is null) { log("JIT: BUG - no enrollment binding key; refusing to send an unbound CSR."); return new Result(false, "the enrollment request could not be bound to your security key"); }
+            try { binding = bindingKey.SignCsr(csrDer); }
             catch (Exception ex) { log($"JIT: could not bind the CSR to the tap: {ex.Message}"); return new Result(false, "the enrollment request could not be bound to your security key"); }
             try
             {
                 enr = await client.EnrollAsync(
                         csrDer: csrDer, challenge: nonce, credId: credId, authData: authData, sig: sig,
-                        binding: binding, bindingPublicKey: b.PublicKeySpki);
+                        binding: binding, bindingPublicKey: bindingKey.PublicKeySpki);
             }
             catch (ServerEnrollException ex) { log($"JIT: {ex.Message}"); return new Result(false, ex.Message); }
 
