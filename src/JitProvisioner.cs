@@ -24,7 +24,7 @@ public static class JitProvisioner
         var profile = store.CreatePending();
         var committed = false;
 
-        // FIDO hmac-secret (the K protecting the card's NV key). Set by JIT-1 (the card's own flow) or adopted from
+        // FIDO hmac-secret (the K protecting the card's NV key). Set by the card's own flow or adopted from
         // `pre`; handed to the card afterwards so it can serve sign-requests (GetSignature) without a second tap.
         byte[]? fidoSecret = null;
         var bindingKey = pre?.Binding;
